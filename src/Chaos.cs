@@ -86,7 +86,7 @@ public sealed class RuntimeExtrasProbe : MonoBehaviour
                 kind + " optional bot capability and safe-test metadata");
         }
 
-        Mesh mirror = Plugin.ItemPrefabs[ChaosKind.Briefcase].transform.Find("ChaosVisual/mirrorAssembly/individualMirrorTiles").GetComponent<MeshFilter>().sharedMesh;
+        Mesh mirror = Plugin.ItemPrefabs[ChaosKind.DiscoKugel].transform.Find("ChaosVisual/mirrorAssembly/individualMirrorTiles").GetComponent<MeshFilter>().sharedMesh;
         Vector3[] v = mirror.vertices; int[] t = mirror.triangles; bool faces = true;
         for (int i = 0; i < t.Length; i += 3)
         {
@@ -182,7 +182,7 @@ public sealed class RuntimeGazeProbe : MonoBehaviour
         StartOfRound previousRound = StartOfRound.Instance;
         try
         {
-            GameObject body = Object.Instantiate(Plugin.CreaturePrefabs[CreatureKind.Hochmutsmaske], holder.transform);
+            GameObject body = Object.Instantiate(Plugin.CreaturePrefabs[CreatureKind.Maskenmann], holder.transform);
             ChaosCreature mask = body.GetComponent<ChaosCreature>();
             mask.enabled = false; mask.isOutside = true; mask.Start();
             PlayerControllerB currentObserver = Player("QA_observer_A", mask.eye.position - Vector3.forward * 3, Vector3.forward);

@@ -24,7 +24,7 @@ public sealed class ChaosExtrasPresentation : MonoBehaviour {
     internal static int Count => views.Count;
 
     internal static void Zone(ulong id, ChaosKind kind, Vector3 point,
-        int milliseconds, bool inside) {
+        int milliseconds, bool inside = false) {
         if (id == 0UL || !ExtraPolicy.Placed(kind) || milliseconds < 0 ||
             milliseconds > ExtraPolicy.Lifetime(kind) * 1000f ||
             !ExtraPolicy.Finite(point.x) || !ExtraPolicy.Finite(point.y) ||

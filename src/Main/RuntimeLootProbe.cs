@@ -21,10 +21,10 @@ public sealed class RuntimeLootProbe : MonoBehaviour
         void Check(bool ok, string text) { if (!ok) throw new InvalidOperationException(text); checks++; }
         try
         {
-            goblin = UnityEngine.Object.Instantiate(Plugin.CreaturePrefabs![CreatureKind.Goblin], fixture.transform);
+            goblin = UnityEngine.Object.Instantiate(Plugin.CreaturePrefabs![CreatureKind.Schrottwichtel], fixture.transform);
             ChaosCreature creature = goblin.GetComponent<ChaosCreature>();
             creature.enabled = false; creature.Start();
-            other = UnityEngine.Object.Instantiate(Plugin.CreaturePrefabs[CreatureKind.Goblin], fixture.transform);
+            other = UnityEngine.Object.Instantiate(Plugin.CreaturePrefabs[CreatureKind.Schrottwichtel], fixture.transform);
             ChaosCreature other_creature = other.GetComponent<ChaosCreature>();
             other_creature.enabled = false; other_creature.Start();
 
