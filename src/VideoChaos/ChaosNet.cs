@@ -956,7 +956,7 @@ public sealed class ChaosNet : MonoBehaviour
     {
         var p = Packet(ChaosMessage.Action, state.Item.NetworkObjectId);
         p.Amount = 5;
-        p.Code = 11;
+        p.Code = (byte)ChaosKind.Pupsgranate;
         p.Position = state.Item.transform.position;
         p.Vector = new Vector3(remaining, 0, 0);
         Broadcast(p);

@@ -50,11 +50,8 @@ public abstract class EnemyAI : NetworkBehaviour
     public void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
     {
         if (isEnemyDead || enemyType == null || !enemyType.canBeStunned) return;
-        if (!setToStunned) { stunNormalizedTimer = 0f; return; }
-        if (postStunInvincibilityTimer > 0f) return;
-        stunNormalizedTimer = setToStunTime * enemyType.stunTimeMultiplier;
-        postStunInvincibilityTimer = 0.5f;
-        stunnedByPlayer = setStunnedByPlayer;
+        stunNormalizedTimer = setToStunned ? setToStunTime * enemyType.stunTimeMultiplier : 0f;
+        stunnedByPlayer = setToStunned ? setStunnedByPlayer : null;
     }
 
     public bool PlayerIsTargetable(PlayerControllerB player, bool cannotBeInShip = false, bool overrideInsideFactoryCheck = false) =>
@@ -255,6 +252,22 @@ namespace GameNetcodeStuff
             this.causeOfDeath = causeOfDeath;
         }
 
+        /// <summary>The game's pick-up: the item goes into a free slot and the hand, and shows its control tips.</summary>
+        public void GrabItem(GrabbableObject item)
+        {
+            item.playerHeldBy = this;
+            item.isHeld = true;
+            item.isPocketed = false;
+            item.isInFactory = isInsideFactory;
+            item.parentObject = gameplayCamera != null ? gameplayCamera.transform : transform;
+            item.fallTime = 1f;
+            item.EnablePhysics(false);
+            int slot = Array.IndexOf(ItemSlots, null);
+            if (slot >= 0) ItemSlots[slot] = item;
+            currentlyHeldObjectServer = item;
+            item.SetControlTipsForItem();
+        }
+
         /// <summary>Drops the held item at the player's feet: it falls to the floor below.</summary>
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
         {
@@ -271,6 +284,7 @@ namespace GameNetcodeStuff
             item.isPocketed = false;
             item.playerHeldBy = null;
             item.isInElevator = item.isInShipRoom = ship;
+            item.isInFactory = isInsideFactory;
             item.transform.SetParent(container, true);
             item.transform.position = from;
             item.startFallingPosition = container != null ? container.InverseTransformPoint(from) : from;

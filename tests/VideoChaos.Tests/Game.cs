@@ -6,6 +6,7 @@ using BepInEx.Logging;
 using LethalLib.Modules;
 using UnityEngine;
 using VideoChaos.Example;
+using Object = UnityEngine.Object;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -31,7 +32,7 @@ internal sealed class Game : ILogListener
         foreach (var old in BepInEx.Logging.Logger.Listeners.OfType<Game>().ToList()) BepInEx.Logging.Logger.Listeners.Remove(old);
         BepInEx.Logging.Logger.Listeners.Add(this);
         Folder = Path.Combine(Path.GetTempPath(), "videochaos-tests", Guid.NewGuid().ToString("N"));
-        Host.StartBepInEx(Folder, console: false);
+        Example.Host.StartBepInEx(Folder, console: false);
         if (config != null)
         {
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
@@ -43,9 +44,60 @@ internal sealed class Game : ILogListener
 
     internal Game Load()
     {
-        Host.LaunchScene();
-        Plugin = Host.LoadPlugins(typeof(Plugin).Assembly).GetComponent<Plugin>();
+        Example.Host.LaunchScene();
+        Plugin = Example.Host.LoadPlugins(typeof(Plugin).Assembly).GetComponent<Plugin>();
         return this;
+    }
+
+    internal Lobby Lobby { get; private set; }
+    internal GameNetcodeStuff.PlayerControllerB Player => Lobby.Player;
+
+    /// <summary>The plugin loaded, then a hosted round with the ship landed, as --lobby starts it.</summary>
+    internal Game Host()
+    {
+        Load();
+        Lobby = Lobby.Host();
+        Frames(2);
+        return this;
+    }
+
+    internal ChaosItem Item(ChaosKind kind) => Object.FindObjectsOfType<ChaosItem>().First(i => i.Kind == kind && i.IsSpawned);
+
+    /// <summary>The local player picks up the ship's sample of this kind and turns toward <paramref name="look"/>.</summary>
+    internal ChaosItem Hold(ChaosKind kind, Vector3? look = null)
+    {
+        var item = Item(kind);
+        Player.GrabItem(item);
+        if (look.HasValue) Look(look.Value);
+        Frames(1);
+        return item;
+    }
+
+    internal void Look(Vector3 target)
+    {
+        var eye = Player.gameplayCamera.transform;
+        var flat = target - Player.transform.position; flat.y = 0;
+        Player.transform.rotation = Quaternion.LookRotation(flat);
+        eye.rotation = Quaternion.LookRotation(target - eye.position);
+    }
+
+    internal static void Use(ChaosItem item) => item.ItemActivate(true, true);
+
+    /// <summary>A creature spawned on the host as a summon spawns it.</summary>
+    internal ChaosCreature Summon(CreatureKind kind, Vector3 at)
+    {
+        var copy = Object.Instantiate(Plugin.CreaturePrefabs[kind], at, Quaternion.Euler(0, 180, 0));
+        copy.GetComponent<ChaosCreature>().isOutside = true;
+        copy.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+        return copy.GetComponent<ChaosCreature>();
+    }
+
+    internal static GameObject Wall(Vector3 center, Vector3 size)
+    {
+        var wall = new GameObject("Wall");
+        wall.transform.position = center;
+        wall.AddComponent<BoxCollider>().size = size;
+        return wall;
     }
 
     internal void Frames(int count) { for (int i = 0; i < count; i++) Engine.Step(); }
@@ -57,4 +109,18 @@ internal sealed class Game : ILogListener
         if ((entry.Level & LogLevel.Error) != 0) Errors.Add(entry.Data?.ToString());
     }
     public void Dispose() { }
+}
+
+/// <summary>A noise listener on an enemy collider, as the game's noise reaches enemies.</summary>
+internal sealed class Ear : MonoBehaviour, INoiseListener
+{
+    internal readonly List<int> Heard = new();
+    internal static Ear At(Vector3 position)
+    {
+        var body = new GameObject("Ear") { layer = 19 };
+        body.transform.position = position;
+        body.AddComponent<SphereCollider>().isTrigger = true;
+        return body.AddComponent<Ear>();
+    }
+    public void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) => Heard.Add(noiseID);
 }

@@ -171,6 +171,25 @@ public class RuleTests
         Assert.Equal(CreaturePhase.Idle, duck.Phase);
     }
 
+    [Fact]
+    public void ExtraPolicyCommitsAreasOnlyWhenDueAndCountsPlayersInTheCloud()
+    {
+        Assert.True(ExtraPolicy.CanCommit(true, true, true, true, 7, 3, 3));
+        Assert.False(ExtraPolicy.CanCommit(true, true, true, true, 8, 3, 3), "eight areas at most");
+        Assert.False(ExtraPolicy.CanCommit(true, true, true, true, 0, 2.9, 3), "before the fuse ends");
+        Assert.False(ExtraPolicy.CanCommit(true, true, false, true, 0, 3, 3), "picked up");
+        Assert.False(ExtraPolicy.CanCommit(false, true, true, true, 0, 3, 3), "clients never commit");
+        Assert.False(ExtraPolicy.CanCommit(true, true, true, false, 0, 3, 3), "ship not landed");
+        Assert.False(ExtraPolicy.CanCommit(true, true, true, true, 0, double.NaN, 3));
+        Assert.True(ExtraPolicy.InCloud(true, true, 3.2, true));
+        Assert.False(ExtraPolicy.InCloud(true, true, 3.21, true));
+        Assert.False(ExtraPolicy.InCloud(true, false, 1, true), "other realm");
+        Assert.False(ExtraPolicy.InCloud(true, true, 1, false), "behind a wall");
+        Assert.False(ExtraPolicy.InCloud(false, true, 1, true), "dead players");
+        Assert.Equal((5f, 8f, 0f), (ExtraPolicy.Lifetime(ChaosKind.Pupsgranate), ExtraPolicy.Lifetime(ChaosKind.DiscoKugel), ExtraPolicy.Lifetime(ChaosKind.Kartoffel)));
+        Assert.False(ExtraPolicy.Loose(false, false, false, false, true), "still parented to a hand or anchor");
+    }
+
     static ChaosPacket Read(byte[] bytes) => ChaosPacket.Read(new FastBufferReader(bytes, Allocator.Temp));
     static byte[] Bytes(ChaosPacket packet) { using var writer = packet.Write(); return writer.ToArray(); }
 
