@@ -168,8 +168,9 @@ namespace UnityEngine
             return n;
         }
 
-        // Sweeps the segment origin..origin+span, grown by radius, along direction. Single casts skip shapes
-        // the cast starts in; buffered casts report them at distance 0 with the normal against the sweep.
+        // Sweeps the segment origin..origin+span, grown by radius, along direction: a point cast against each
+        // box stretched by the segment and rounded by the radius. Single casts skip shapes the cast starts
+        // in; buffered casts report them at distance 0 with the normal against the sweep.
         internal static List<RaycastHit> Sweep(PhysicsScene scene, Vector3 origin, Vector3 span, float radius, Vector3 direction,
             float maxDistance, int mask, QueryTriggerInteraction triggers, bool overlaps)
         {
@@ -180,14 +181,15 @@ namespace UnityEngine
             foreach (var collider in scene.Colliders(mask, triggers))
             {
                 var box = collider.WorldBox();
-                var grownMin = box.min - Vector3.one * radius - Vector3.Max(Vector3.zero, span);
-                var grownMax = box.max + Vector3.one * radius - Vector3.Min(Vector3.zero, span);
-                if (Inside(origin, grownMin, grownMax))
+                var lo = box.min - Vector3.Max(Vector3.zero, span);
+                var hi = box.max - Vector3.Min(Vector3.zero, span);
+                var stretched = new Bounds((lo + hi) * 0.5f, hi - lo);
+                if (radius > 0f ? stretched.SqrDistance(origin) < radius * radius : Inside(origin, lo, hi))
                 {
-                    if (overlaps && Touching(origin, span, radius, box)) hits.Add(new RaycastHit { collider = collider, distance = 0f, normal = -dir, point = Vector3.zero });
+                    if (overlaps) hits.Add(new RaycastHit { collider = collider, distance = 0f, normal = -dir, point = Vector3.zero });
                     continue;
                 }
-                if (!Enter(origin, dir, grownMin, grownMax, maxDistance, out float t, out Vector3 normal)) continue;
+                if (!Rounded(origin, dir, lo, hi, radius, maxDistance, out float t, out Vector3 normal)) continue;
                 var at = origin + dir * t;
                 var contact = box.ClosestPoint(at + Vector3.Max(Vector3.zero, Vector3.Min(span, box.center - at)));
                 hits.Add(new RaycastHit { collider = collider, distance = t, normal = normal, point = contact });
@@ -199,11 +201,49 @@ namespace UnityEngine
         static bool Inside(Vector3 p, Vector3 min, Vector3 max) =>
             p.x > min.x && p.x < max.x && p.y > min.y && p.y < max.y && p.z > min.z && p.z < max.z;
 
-        static bool Touching(Vector3 origin, Vector3 span, float radius, Bounds box)
+        // First entry of a ray into the box [lo, hi] rounded by r: its three face slabs, twelve edge
+        // cylinders and eight corner spheres.
+        static bool Rounded(Vector3 o, Vector3 d, Vector3 lo, Vector3 hi, float r, float maxDistance, out float t, out Vector3 normal)
         {
-            for (int i = 0; i <= 16; i++)
-                if (box.SqrDistance(origin + span * (i / 16f)) < radius * radius || box.Contains(origin + span * (i / 16f))) return true;
-            return false;
+            t = float.PositiveInfinity; normal = Vector3.zero;
+            for (int a = 0; a < 3; a++)
+            {
+                var grow = Vector3.zero; grow[a] = r;
+                if (Enter(o, d, lo - grow, hi + grow, maxDistance, out float ta, out var na) && ta < t) { t = ta; normal = na; }
+            }
+            if (r > 0f)
+                for (int a = 0; a < 3; a++)
+                    for (int corner = 0; corner < 4; corner++)
+                    {
+                        int b = (a + 1) % 3, c = (a + 2) % 3;
+                        var p = Vector3.zero;
+                        p[b] = (corner & 1) == 0 ? lo[b] : hi[b];
+                        p[c] = (corner & 2) == 0 ? lo[c] : hi[c];
+                        // The edge along axis a, then its two end spheres.
+                        var q = o - p; q[a] = 0; var e = d; e[a] = 0;
+                        if (Root(Vector3.Dot(e, e), Vector3.Dot(q, e), Vector3.Dot(q, q) - r * r, out float te) && te < t && te <= maxDistance)
+                        {
+                            float along = o[a] + d[a] * te;
+                            if (along >= lo[a] && along <= hi[a]) { t = te; var hit = o + d * te - p; hit[a] = 0; normal = hit.normalized; }
+                        }
+                        foreach (float end in new[] { lo[a], hi[a] })
+                        {
+                            p[a] = end;
+                            var s = o - p;
+                            if (Root(1f, Vector3.Dot(s, d), Vector3.Dot(s, s) - r * r, out float ts) && ts < t && ts <= maxDistance) { t = ts; normal = (o + d * ts - p).normalized; }
+                        }
+                    }
+            return !float.IsPositiveInfinity(t);
+        }
+
+        // The smaller non-negative root of a t^2 + 2 b t + c = 0.
+        static bool Root(float a, float b, float c, out float t)
+        {
+            t = 0f;
+            float disc = b * b - a * c;
+            if (a < 1e-12f || disc < 0f) return false;
+            t = (-b - (float)Math.Sqrt(disc)) / a;
+            return t >= 0f;
         }
 
         static bool Enter(Vector3 o, Vector3 d, Vector3 min, Vector3 max, float maxDistance, out float t, out Vector3 normal)
