@@ -93,14 +93,21 @@ public class EntranceTeleport : MonoBehaviour
     public int entranceId;
 }
 
-/// <summary>The hitbox the game's weapons find on layer 19; a hit goes to the enemy's HitEnemy.</summary>
-public class EnemyAICollisionDetect : MonoBehaviour
+/// <summary>What the game's weapons hit: they find it on the colliders in their swing.</summary>
+public interface IHittable
+{
+    bool Hit(int force, Vector3 hitDirection, GameNetcodeStuff.PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1);
+}
+
+/// <summary>An enemy's hitbox on layer 19; a weapon's hit goes on to the enemy's HitEnemy.</summary>
+public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
     public EnemyAI mainScript;
     public bool alwaysAllowHitting, onlyCollideWhenGrounded;
-    public void HitEnemy(int force, GameNetcodeStuff.PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    public bool Hit(int force, Vector3 hitDirection, GameNetcodeStuff.PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
-        if (mainScript != null && (alwaysAllowHitting || mainScript.enemyType == null || mainScript.enemyType.canDie))
-            mainScript.HitEnemyOnLocalClient(force, Vector3.zero, playerWhoHit, playHitSFX, hitID);
+        if (mainScript == null || mainScript.isEnemyDead) return false;
+        mainScript.HitEnemyOnLocalClient(force, hitDirection, playerWhoHit, playHitSFX, hitID);
+        return true;
     }
 }

@@ -92,6 +92,35 @@ internal sealed class Game : ILogListener
         return copy.GetComponent<ChaosCreature>();
     }
 
+    /// <summary>Loose scrap lying on the floor outside, as the game's props lie.</summary>
+    internal static PhysicsProp Scrap(Vector3 at)
+    {
+        var body = new GameObject("Scrap") { layer = 6 };
+        body.transform.position = at;
+        body.AddComponent<Unity.Netcode.NetworkObject>();
+        var collider = body.AddComponent<BoxCollider>();
+        collider.size = Vector3.one * 0.2f;
+        var prop = body.AddComponent<PhysicsProp>();
+        prop.itemProperties = ScriptableObject.CreateInstance<Item>();
+        prop.itemProperties.isScrap = true;
+        prop.isInFactory = false;
+        prop.propColliders = new Collider[] { collider };
+        body.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+        return prop;
+    }
+
+    /// <summary>Runs frames and returns the phases the creature went through, in order.</summary>
+    internal List<CreaturePhase> Watch(ChaosCreature creature, float seconds)
+    {
+        var phases = new List<CreaturePhase>();
+        for (int i = 0; i < Mathf.CeilToInt(seconds / Engine.FrameTime); i++)
+        {
+            Engine.Step();
+            if (creature && (phases.Count == 0 || phases[phases.Count - 1] != creature.Phase)) phases.Add(creature.Phase);
+        }
+        return phases;
+    }
+
     internal static GameObject Wall(Vector3 center, Vector3 size)
     {
         var wall = new GameObject("Wall");

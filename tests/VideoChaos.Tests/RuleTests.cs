@@ -190,6 +190,28 @@ public class RuleTests
         Assert.False(ExtraPolicy.Loose(false, false, false, false, true), "still parented to a hand or anchor");
     }
 
+    [Fact]
+    public void LootPolicyAndCombatSightGuardTheirReach()
+    {
+        Assert.True(LootPolicy.CanTake(true, true, true, true, true, true, false, 0.9f, true));
+        Assert.False(LootPolicy.CanTake(true, true, true, true, true, true, false, 0.91f, true), "out of reach");
+        Assert.False(LootPolicy.CanTake(true, true, true, false, true, true, false, 0.5f, true), "hands full");
+        Assert.False(LootPolicy.CanTake(true, true, true, true, true, true, true, 0.5f, true), "in the ship");
+        Assert.False(LootPolicy.CanTake(true, true, true, true, true, false, false, 0.5f, true), "other realm");
+        Assert.False(LootPolicy.CanTake(true, true, true, true, true, true, false, float.NaN, true));
+
+        new Game();
+        var scene = Physics.defaultPhysicsScene;
+        Vector3 eye = new(0, 1, 0);
+        Assert.True(CombatSight.Visible(scene, eye, Vector3.forward, new Vector3(0, 1, 5), 6, 0.9f, 1));
+        Assert.False(CombatSight.Visible(scene, eye, Vector3.forward, new Vector3(3, 1, 3), 6, 0.9f, 1), "outside the cone");
+        Assert.False(CombatSight.Visible(scene, eye, Vector3.forward, new Vector3(0, 1, 7), 6, 0.9f, 1), "beyond reach");
+        Assert.False(CombatSight.Visible(scene, eye, Vector3.forward, new Vector3(0, 1, 5), 6, 1.1f, 1), "invalid cone");
+        Game.Wall(new Vector3(0, 1, 2.5f), new Vector3(2, 2, 0.2f));
+        Assert.False(CombatSight.Visible(scene, eye, Vector3.forward, new Vector3(0, 1, 5), 6, 0.9f, 1), "wall");
+        Assert.True(CombatSight.Visible(scene, eye, Vector3.forward, new Vector3(0, 1, 5), 6, 0.9f, 2), "the wall's layer is not in the mask");
+    }
+
     static ChaosPacket Read(byte[] bytes) => ChaosPacket.Read(new FastBufferReader(bytes, Allocator.Temp));
     static byte[] Bytes(ChaosPacket packet) { using var writer = packet.Write(); return writer.ToArray(); }
 
