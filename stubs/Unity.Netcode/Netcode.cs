@@ -47,7 +47,7 @@ namespace Unity.Netcode
         public void ConnectClient(ulong clientId) { if (IsServer && !clients.Contains(clientId)) clients.Add(clientId); }
         public void Shutdown()
         {
-            foreach (var o in SpawnManager.SpawnedObjects.Values.ToList()) if (o != null && o.IsSpawned) o.Despawn(IsServer);
+            foreach (var o in SpawnManager.SpawnedObjects.Values.ToList()) if (o != null && o.IsSpawned) o.Despawn();
             SpawnManager.SpawnedObjects.Clear();
             IsListening = IsServer = IsClient = false;
             clients.Clear(); Outbox.Clear();

@@ -61,6 +61,36 @@ internal sealed class Game : ILogListener
         return this;
     }
 
+    /// <summary>The plugin loaded, then a client that joined a hosted round as client 1.</summary>
+    internal Game Join()
+    {
+        Load();
+        Lobby = Lobby.Join(1);
+        Frames(2);
+        return this;
+    }
+
+    internal const string Channel = "ZenbeTia.VideoChaos.v1";
+
+    /// <summary>The transport delivering a packet that <paramref name="sender"/> wrote.</summary>
+    internal void Deliver(ChaosPacket packet, ulong sender = 0)
+    {
+        using var writer = packet.Write();
+        Lobby.Network.CustomMessagingManager.Receive(Channel, sender, writer.ToArray());
+    }
+
+    /// <summary>The packets waiting in the transport for other machines, read back.</summary>
+    internal List<(ulong Client, ChaosPacket Packet)> Sent() => Lobby.Network.Outbox
+        .Select(m => (m.Client, ChaosPacket.Read(new Unity.Netcode.FastBufferReader(m.Payload, Unity.Collections.Allocator.Temp)))).ToList();
+
+    /// <summary>An object the host spawned, appearing on this client under the host's id.</summary>
+    internal static T Replica<T>(GameObject prefab, ulong id, Vector3 at) where T : Component
+    {
+        var copy = Object.Instantiate(prefab, at, Quaternion.identity);
+        copy.GetComponent<Unity.Netcode.NetworkObject>().SpawnAsReplica(id, 0);
+        return copy.GetComponent<T>();
+    }
+
     internal ChaosItem Item(ChaosKind kind) => Object.FindObjectsOfType<ChaosItem>().First(i => i.Kind == kind && i.IsSpawned);
 
     /// <summary>The local player picks up the ship's sample of this kind and turns toward <paramref name="look"/>.</summary>
@@ -93,7 +123,7 @@ internal sealed class Game : ILogListener
     }
 
     /// <summary>Loose scrap lying on the floor outside, as the game's props lie.</summary>
-    internal static PhysicsProp Scrap(Vector3 at)
+    internal static PhysicsProp Scrap(Vector3 at, ulong replica = 0)
     {
         var body = new GameObject("Scrap") { layer = 6 };
         body.transform.position = at;
@@ -105,7 +135,8 @@ internal sealed class Game : ILogListener
         prop.itemProperties.isScrap = true;
         prop.isInFactory = false;
         prop.propColliders = new Collider[] { collider };
-        body.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+        if (replica == 0) body.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+        else body.GetComponent<Unity.Netcode.NetworkObject>().SpawnAsReplica(replica, 0);
         return prop;
     }
 
