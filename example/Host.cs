@@ -1,9 +1,11 @@
 // The host's part, as BepInEx and the game would play it: BepInEx's paths, console log and plugin
 // loading, the game's launch scene, and Unity's frame loop at a fixed step.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
@@ -33,6 +35,30 @@ namespace VideoChaos.Example
                 manager.AddComponent(type);
             return manager;
         }
+
+        /// <summary>The other mods the host has, by assembly name; only these resolve for a plugin.</summary>
+        public static readonly Dictionary<string, Assembly> Mods = new Dictionary<string, Assembly>();
+        static readonly Dictionary<string, Assembly> loaded = new Dictionary<string, Assembly>();
+
+        /// <summary>Loads another mod from mods/ beside the host, in its own load context, as its own plugin folder would.</summary>
+        public static Assembly LoadMod(string name)
+        {
+            if (!loaded.TryGetValue(name, out var assembly))
+            {
+                string path = Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "mods", name + ".dll");
+                loaded[name] = assembly = new AssemblyLoadContext(name).LoadFromAssemblyPath(path);
+            }
+            return Have(name, assembly);
+        }
+
+        /// <summary>Makes <paramref name="assembly"/> the one that resolves as <paramref name="name"/>.</summary>
+        public static Assembly Have(string name, Assembly assembly)
+        {
+            if (Mods.Count == 0) AssemblyLoadContext.Default.Resolving -= Resolve;
+            if (Mods.Count == 0) AssemblyLoadContext.Default.Resolving += Resolve;
+            return Mods[name] = assembly;
+        }
+        static Assembly Resolve(AssemblyLoadContext context, AssemblyName name) => Mods.TryGetValue(name.Name, out var mod) ? mod : null;
 
         /// <summary>Unity's frame loop: frames until Application.Quit or <paramref name="seconds"/> of game time.</summary>
         public static void Run(float seconds)

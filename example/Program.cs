@@ -1,4 +1,4 @@
-// Starts VideoChaos as the game does: dotnet run --project example [-- [--lobby] [--seconds N]]
+// Starts VideoChaos as the game does: dotnet run --project example [-- [--lobby] [--seconds N] [--mod LethalAI] [--mod LethalInternship.SharedAbstractions]]
 using System;
 using System.Globalization;
 using System.IO;
@@ -14,6 +14,7 @@ namespace VideoChaos.Example
             bool lobby = args.Contains("--lobby");
             for (int i = 0; i < args.Length; i++)
                 if (args[i] == "--seconds" && i + 1 < args.Length) seconds = float.Parse(args[++i], CultureInfo.InvariantCulture);
+                else if (args[i] == "--mod" && i + 1 < args.Length) Host.LoadMod(args[++i]);
             Host.StartBepInEx(Directory.GetCurrentDirectory());
             Host.LaunchScene();
             Host.LoadPlugins(typeof(Plugin).Assembly);

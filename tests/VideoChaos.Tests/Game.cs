@@ -29,6 +29,7 @@ internal sealed class Game : ILogListener
         Items.shopItems.Clear();
         Enemies.spawnableEnemies.Clear();
         HoarderBugAI.grabbableObjectsInMap.Clear();
+        Example.Host.Mods.Clear();
         foreach (var old in BepInEx.Logging.Logger.Listeners.OfType<Game>().ToList()) BepInEx.Logging.Logger.Listeners.Remove(old);
         BepInEx.Logging.Logger.Listeners.Add(this);
         Folder = Path.Combine(Path.GetTempPath(), "videochaos-tests", Guid.NewGuid().ToString("N"));
