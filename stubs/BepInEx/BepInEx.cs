@@ -17,17 +17,14 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -39,14 +36,13 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public BepInPlugin Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
         protected BaseUnityPlugin()
         {
-            Info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("Plugin has no BepInPlugin attribute");
-            Logger = Logging.Logger.CreateLogSource(Info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"), true);
+            var info = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException("Plugin has no BepInPlugin attribute");
+            Logger = Logging.Logger.CreateLogSource(info.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
         }
     }
 }
@@ -205,13 +201,7 @@ namespace BepInEx.Logging
     public static class Logger
     {
         public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener>();
-        public static ICollection<ILogSource> Sources { get; } = new List<ILogSource>();
-        public static ManualLogSource CreateLogSource(string sourceName)
-        {
-            var source = new ManualLogSource(sourceName);
-            Sources.Add(source);
-            return source;
-        }
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
         internal static void Dispatch(ILogSource source, LogLevel level, object data)
         {
             var args = new LogEventArgs(data, level, source);
@@ -224,13 +214,10 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data) => Logger.Dispatch(this, level, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void Dispose() => Logger.Sources.Remove(this);
+        public void Dispose() { }
     }
 
     /// <summary>Prints every log event to the console, as BepInEx's console does.</summary>

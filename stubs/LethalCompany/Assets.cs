@@ -65,7 +65,6 @@ public class SpawnableEnemyWithRarity
 
 public class SelectableLevel : ScriptableObject
 {
-    public string PlanetName;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
@@ -83,14 +82,13 @@ public class TerminalKeyword : ScriptableObject { public string word; }
 public class ScanNodeProperties : MonoBehaviour
 {
     public string headerText, subText;
-    public int nodeType, minRange, maxRange, creatureScanID = -1;
+    public int nodeType, minRange, maxRange;
     public bool requiresLineOfSight = true;
 }
 
 public class EntranceTeleport : MonoBehaviour
 {
     public bool isEntranceToBuilding;
-    public int entranceId;
 }
 
 /// <summary>What the game's weapons hit: they find it on the colliders in their swing.</summary>

@@ -54,9 +54,9 @@ public abstract class EnemyAI : NetworkBehaviour
         stunnedByPlayer = setToStunned ? setStunnedByPlayer : null;
     }
 
-    public bool PlayerIsTargetable(PlayerControllerB player, bool cannotBeInShip = false, bool overrideInsideFactoryCheck = false) =>
+    public bool PlayerIsTargetable(PlayerControllerB player) =>
         player != null && player.isPlayerControlled && !player.isPlayerDead && player.inAnimationWithEnemy == null && player.sinkingValue < 0.73f
-        && (overrideInsideFactoryCheck || player.isInsideFactory != isOutside) && (!cannotBeInShip || !player.isInHangarShipRoom);
+        && player.isInsideFactory != isOutside;
 
     bool InSight(PlayerControllerB player, float width, int range, Transform eyeObject, float proximityAwareness, int layerMask)
     {
@@ -114,7 +114,6 @@ public abstract class GrabbableObject : NetworkBehaviour
     public float fallTime = 1f;
     public int floorYRot = -1, scrapValue;
 
-    public virtual void Start() { }
     public virtual void Update()
     {
         if (parentObject != null || isHeld || fallTime >= 1f) return;
@@ -133,7 +132,6 @@ public abstract class GrabbableObject : NetworkBehaviour
     public virtual void SetControlTipsForItem() { }
     public virtual void GrabItemFromEnemy(EnemyAI enemy) { }
     public virtual void DiscardItemFromEnemy() { }
-    public virtual void DiscardItem() { }
     public void EnablePhysics(bool enable)
     {
         if (propColliders == null) return;
@@ -229,7 +227,7 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public ulong playerClientId, actualClientId;
-        public bool isPlayerControlled, isPlayerDead, isInsideFactory, isInHangarShipRoom, isInElevator;
+        public bool isPlayerControlled, isPlayerDead, isInsideFactory;
         public bool inTerminalMenu, isClimbingLadder, inSpecialInteractAnimation, isGrabbingObjectAnimation;
         public int health = 100;
         public float sinkingValue;
@@ -292,7 +290,6 @@ namespace GameNetcodeStuff
             item.hasHitGround = item.reachedFloorTarget = false;
             item.fallTime = 0f;
             item.EnablePhysics(true);
-            item.DiscardItem();
             for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == item) ItemSlots[i] = null;
             currentlyHeldObjectServer = null;
         }

@@ -44,8 +44,8 @@ namespace LethalLib.Modules
     {
         public class ShopItem
         {
-            public Item item, origItem;
-            public TerminalNode buyNode1, buyNode2, itemInfo;
+            public Item origItem;
+            public TerminalNode itemInfo;
             public int price;
         }
         public static readonly List<ShopItem> shopItems = new List<ShopItem>();
@@ -53,7 +53,7 @@ namespace LethalLib.Modules
         public static void RegisterShopItem(Item shopItem, TerminalNode buyNode1 = null, TerminalNode buyNode2 = null, TerminalNode itemInfo = null, int price = -1)
         {
             if (price >= 0) shopItem.creditsWorth = price;
-            shopItems.Add(new ShopItem { item = shopItem, origItem = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = shopItem.creditsWorth });
+            shopItems.Add(new ShopItem { origItem = shopItem, itemInfo = itemInfo, price = shopItem.creditsWorth });
         }
     }
 
@@ -65,8 +65,6 @@ namespace LethalLib.Modules
         {
             public EnemyType enemy;
             public SpawnType spawnType;
-            public TerminalNode terminalNode;
-            public TerminalKeyword infoKeyword;
             public Dictionary<Levels.LevelTypes, int> levelRarities = new Dictionary<Levels.LevelTypes, int>();
             public Dictionary<string, int> customLevelRarities = new Dictionary<string, int>();
         }
@@ -76,7 +74,7 @@ namespace LethalLib.Modules
             Dictionary<string, int> customLevelRarities = null, TerminalNode infoNode = null, TerminalKeyword infoKeyword = null) =>
             spawnableEnemies.Add(new SpawnableEnemy
             {
-                enemy = enemy, spawnType = spawnType, terminalNode = infoNode, infoKeyword = infoKeyword,
+                enemy = enemy, spawnType = spawnType,
                 levelRarities = levelRarities ?? new Dictionary<Levels.LevelTypes, int>(),
                 customLevelRarities = customLevelRarities ?? new Dictionary<string, int>()
             });

@@ -19,7 +19,6 @@ namespace Unity.Netcode
         readonly List<ulong> clients = new List<ulong>();
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => clients;
@@ -60,7 +59,6 @@ namespace Unity.Netcode
         public string Name;
         public ulong Client;
         public byte[] Payload;
-        public NetworkDelivery Delivery;
     }
 
     public sealed class NetworkSpawnManager
@@ -82,7 +80,7 @@ namespace Unity.Netcode
         {
             var bytes = writer.ToArray();
             if (clientId == manager.LocalClientId) Receive(name, manager.LocalClientId, bytes);
-            else manager.Outbox.Add(new NamedMessage { Name = name, Client = clientId, Payload = bytes, Delivery = delivery });
+            else manager.Outbox.Add(new NamedMessage { Name = name, Client = clientId, Payload = bytes });
         }
         /// <summary>The stand-in transport delivering bytes that <paramref name="sender"/> sent under <paramref name="name"/>.</summary>
         public void Receive(string name, ulong sender, byte[] payload)
@@ -103,9 +101,6 @@ namespace Unity.Netcode
             position = 0;
             this.maxSize = maxSize < size ? size : maxSize;
         }
-        public bool IsInitialized => buffer != null;
-        public int Length => position;
-        public int Capacity => buffer?.Length ?? 0;
         public void WriteValueSafe<T>(ref T value) where T : unmanaged
         {
             int size = Marshal.SizeOf<T>();
@@ -128,9 +123,6 @@ namespace Unity.Netcode
             position = 0;
         }
         public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray(), allocator) { }
-        public bool IsInitialized => buffer != null;
-        public int Length => buffer.Length;
-        public int Position => position;
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             int size = Marshal.SizeOf<T>();
@@ -172,11 +164,6 @@ namespace Unity.Netcode
             manager.SpawnManager.SpawnedObjects[id] = this;
             foreach (var b in Behaviours) b.OnNetworkSpawn();
         }
-        public void ChangeOwnership(ulong clientId)
-        {
-            if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer) throw new NotServerException("Only the server can change ownership");
-            OwnerClientId = clientId;
-        }
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) throw new SpawnStateException("Object is not spawned");
@@ -196,10 +183,7 @@ namespace Unity.Netcode
     {
         NetworkObject owner;
         public NetworkObject NetworkObject => owner != null ? owner : owner = GetComponentInParent<NetworkObject>();
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;

@@ -154,8 +154,6 @@ namespace UnityEngine
             Advance(c);
             return c;
         }
-        internal static void StopCoroutine(Coroutine c) { if (c != null) c.Done = true; }
-        internal static void StopCoroutines(MonoBehaviour owner) { foreach (var c in routines.Where(r => r.Owner == owner)) c.Done = true; }
 
         static void Advance(Coroutine c)
         {
@@ -250,10 +248,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; internal set; }
-        public static float timeSinceLevelLoad => time;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         internal static void Restart() { time = deltaTime = unscaledTime = realtimeSinceStartup = 0f; frameCount = 0; timeScale = 1f; }
@@ -262,7 +257,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool runInBackground { get; set; }
-        public static bool isPlaying => true;
         public static void Quit() => Engine.QuitRequested = true;
     }
 

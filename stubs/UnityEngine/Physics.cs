@@ -19,18 +19,15 @@ namespace UnityEngine
         public float distance;
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public abstract class Collider : Component
     {
         [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => WorldBox();
         internal abstract Bounds WorldBox();
         internal bool Live => enabled && !destroyed && gameObject.activeInHierarchy;
-        public Vector3 ClosestPoint(Vector3 p) => WorldBox().ClosestPoint(p);
         protected Bounds Box(Vector3 center, Vector3 size)
         {
             var s = transform.lossyScale;
@@ -57,21 +54,13 @@ namespace UnityEngine
         [field: SerializeField] public Vector3 center { get; set; }
         [field: SerializeField] public float radius { get; set; } = 0.5f;
         [field: SerializeField] public float height { get; set; } = 2f;
-        [field: SerializeField] public int direction { get; set; } = 1;
-        internal override Bounds WorldBox()
-        {
-            var size = Vector3.one * radius * 2f;
-            size[direction] = Math.Max(height, radius * 2f);
-            return Box(center, size);
-        }
+        internal override Bounds WorldBox() => Box(center, new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f));
     }
 
     public sealed class Rigidbody : Component
     {
         [field: SerializeField] public bool isKinematic { get; set; }
         [field: SerializeField] public bool useGravity { get; set; } = true;
-        [field: SerializeField] public Vector3 velocity { get; set; }
-        [field: SerializeField] public float mass { get; set; } = 1f;
     }
 
     public struct PhysicsScene
@@ -115,10 +104,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        internal static bool queriesHitTriggers = true;
         internal static readonly HashSet<int> scenes = new HashSet<int>();
         static readonly Dictionary<int, int> physicsOfScene = new Dictionary<int, int>();
         public static PhysicsScene defaultPhysicsScene => new PhysicsScene(0);
@@ -133,8 +119,6 @@ namespace UnityEngine
             QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) => defaultPhysicsScene.Raycast(origin, direction, out _, maxDistance, layerMask, triggers);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -5,
             QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) => defaultPhysicsScene.Raycast(origin, direction, out hit, maxDistance, layerMask, triggers);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -5,
-            QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) => defaultPhysicsScene.Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, triggers);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
             Linecast(start, end, out _, layerMask, triggers);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hit, int layerMask = -5, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
@@ -268,12 +252,6 @@ namespace UnityEngine
             t = near;
             return true;
         }
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     }
 }
 

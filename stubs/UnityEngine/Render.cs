@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set => vertexArray = (Vector3[])value.Clone(); }
-        public int vertexCount => vertexArray.Length;
         public void SetVertices(List<Vector3> values) => vertexArray = values.ToArray();
         public void SetUVs(int channel, List<Vector2> values) { if (channel == 0) uv = values.ToArray(); }
         public void SetTriangles(List<int> values, int submesh) => triangles = values.ToArray();
@@ -65,12 +64,7 @@ namespace UnityEngine
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         [field: SerializeField] public bool receiveShadows { get; set; } = true;
         MaterialPropertyBlock block;
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => sharedMaterial != null ? new[] { sharedMaterial } : Array.Empty<Material>(); set => sharedMaterial = value.FirstOrDefault(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock properties) { if (block != null) properties.CopyFrom(block); }
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
         /// <summary>World box of the mesh's local bounds through the object's world matrix.</summary>
         public Bounds bounds
@@ -120,31 +114,20 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var p in source.values) values[p.Key] = p.Value; }
         public bool HasProperty(string property) => shader != null && shader.properties.Contains(property);
         void Set(string property, object value) { if (HasProperty(property)) values[property] = value; }
-        T Get<T>(string property) => values.TryGetValue(property, out var v) ? (T)v : default;
         public void SetColor(string property, Color value) => Set(property, value);
-        public Color GetColor(string property) => Get<Color>(property);
         public void SetFloat(string property, float value) => Set(property, value);
-        public float GetFloat(string property) => Get<float>(property);
         public void SetTexture(string property, Texture value) => Set(property, value);
-        public Texture GetTexture(string property) => Get<Texture>(property);
         public void EnableKeyword(string keyword) { }
-        public void DisableKeyword(string keyword) { }
-        public Color color { get => GetColor("_BaseColor"); set => SetColor("_BaseColor", value); }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetColor(string property, Color value) => values[property] = value;
-        public void SetFloat(string property, float value) => values[property] = value;
-        public Color GetColor(string property) => values.TryGetValue(property, out var v) ? (Color)v : default;
-        public void Clear() => values.Clear();
-        internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); foreach (var p in other.values) values[p.Key] = p.Value; }
+
     }
 
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -173,9 +156,6 @@ namespace UnityEngine
         static Texture2D white;
         public static Texture2D whiteTexture { get { if (white == null) { white = new Texture2D(4, 4); white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return white; } }
         public void SetPixels(Color[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height"); pixels = colors.Select(Stored).ToArray(); }
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = Stored(color);
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
         Color Stored(Color c) => format == TextureFormat.RGB24 ? new Color(c.r, c.g, c.b, 1) : c;
         public void Apply() { }
@@ -255,21 +235,16 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect };
     }
 
     public sealed class RenderTexture : Texture
     {
         Color[] written;
         public static RenderTexture active { get; set; }
-        public RenderTextureFormat format { get; }
-        public int depth { get; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
         public bool Create() { written = new Color[width * height]; return true; }
-        public bool IsCreated() => written != null;
         public void Release() => written = null;
         internal Color Pixel(int x, int y) => written == null || x < 0 || y < 0 || x >= width || y >= height ? Color.black : written[y * width + x];
     }
@@ -286,7 +261,6 @@ namespace UnityEngine
         [field: SerializeField] public Color backgroundColor { get; set; }
         public RenderTexture targetTexture { get; set; }
         public static int allCamerasCount => Object.FindObjectsOfType<Camera>().Count(c => c.isActiveAndEnabled);
-        public void Render() { }
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
@@ -310,7 +284,6 @@ namespace UnityEngine
         [field: SerializeField] public float endWidth { get; set; } = 1f;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         internal override Bounds LocalBounds
         {
             get
@@ -364,15 +337,11 @@ namespace UnityEngine
         public ShapeModule shape => shapeModule;
         public EmissionModule emission => emissionModule;
         public int particleCount { get; private set; }
-        public bool isPlaying { get; private set; }
-        internal override void OnAdded() => isPlaying = main.playOnAwake;
-        public void Play() => isPlaying = true;
+        public void Play() { }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            isPlaying = false;
             if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
-        public void Clear() => particleCount = 0;
         /// <summary>Adds particles up to main.maxParticles.</summary>
         public void Emit(int count) => particleCount = Math.Min(main.maxParticles, particleCount + Math.Max(0, count));
     }
@@ -402,16 +371,13 @@ namespace UnityEngine
         [field: SerializeField] public bool playOnAwake { get; set; } = true;
         [field: SerializeField] public bool loop { get; set; }
         [field: SerializeField] public float volume { get; set; } = 1f;
-        [field: SerializeField] public float pitch { get; set; } = 1f;
         [field: SerializeField] public float spatialBlend { get; set; }
         [field: SerializeField] public float minDistance { get; set; } = 1f;
         [field: SerializeField] public float maxDistance { get; set; } = 500f;
         [field: SerializeField] public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
-        public AudioClip lastOneShot { get; private set; }
         public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip shot, float volumeScale = 1f) => lastOneShot = shot;
+        public void PlayOneShot(AudioClip shot, float volumeScale = 1f) { }
     }
 
     public static class AudioSettings

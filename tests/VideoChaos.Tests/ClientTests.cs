@@ -178,8 +178,8 @@ public class ClientTests
         Assert.Equal("", game.Lobby.Hud.tipBody);
     }
 
-    [Fact]
-    public void HostAnswersASyncWithItsStateAtMostTwiceASecond()
+    /// <summary>A host with client 1 connected, a goblin carrying scrap and a disco party going.</summary>
+    static (Game, ChaosCreature, PhysicsProp) HostWithLootAndParty()
     {
         var game = new Game().Host();
         game.Lobby.Network.ConnectClient(1);
@@ -190,6 +190,13 @@ public class ClientTests
         var disco = game.Hold(ChaosKind.DiscoKugel);
         Game.Use(disco);
         game.Seconds(1);
+        return (game, goblin, scrap);
+    }
+
+    [Fact]
+    public void HostAnswersASyncWithItsStateAtMostTwiceASecond()
+    {
+        var (game, _, _) = HostWithLootAndParty();
         var cannon = game.Hold(ChaosKind.Korkenkanone, new Vector3(0, 30, 40));
         Game.Use(cannon);
         game.Seconds(0.3f);
@@ -209,15 +216,7 @@ public class ClientTests
     [Fact]
     public void RoundResetDespawnsCreaturesDropsLootClearsViewsAndRaisesTheEpoch()
     {
-        var game = new Game().Host();
-        game.Lobby.Network.ConnectClient(1);
-        var goblin = game.Summon(CreatureKind.Schrottwichtel, new Vector3(5, 0.02f, 20));
-        var scrap = Game.Scrap(new Vector3(5.5f, 0.1f, 20));
-        game.Seconds(1);
-        Assert.Same(scrap, goblin.Loot);
-        var disco = game.Hold(ChaosKind.DiscoKugel);
-        Game.Use(disco);
-        game.Seconds(1);
+        var (game, goblin, scrap) = HostWithLootAndParty();
         Assert.Equal(1, ChaosExtrasPresentation.Count);
         int epoch = game.Sent().Max(s => s.Packet.Epoch);
         game.Lobby.Network.Outbox.Clear();

@@ -162,10 +162,13 @@ public class CreatureTests
         Assert.Equal(3, crate.enemyHP);
         Assert.Equal(CreaturePhase.Recovering, crate.Phase);
 
+        game.Seconds(0.6f);
+        Assert.NotEqual(CreaturePhase.Recovering, crate.Phase);
         crate.SetEnemyStunned(true, 1f);
         game.Frames(2);
         Assert.Equal(CreaturePhase.Recovering, crate.Phase);
-        game.Seconds(0.2f);
+        game.Seconds(0.8f);
+        Assert.Equal(CreaturePhase.Recovering, crate.Phase);
         hittable.Hit(3, Vector3.forward, game.Player, true, 6);
         Assert.Equal(CreaturePhase.Dead, crate.Phase);
         Assert.True(crate.isEnemyDead);
