@@ -66,6 +66,14 @@ public class ClientTests
         Assert.Equal(0, ChaosExtrasPresentation.Count);
 
         game.Deliver(cloud.With(ChaosMessage.Area, 5000, ++sequence));
+        Assert.Equal(1, ChaosExtrasPresentation.Count);
+        game.Deliver(Packet(ChaosMessage.Reset, 0, epoch: 6));
+        Assert.Equal(0, ChaosExtrasPresentation.Count);
+        game.Deliver(cloud.With(ChaosMessage.Area, 5000, ++sequence));
+        Assert.Equal(0, ChaosExtrasPresentation.Count);
+        cloud.Epoch = 6;
+        game.Deliver(cloud.With(ChaosMessage.Area, 5000, ++sequence));
+        Assert.Equal(1, ChaosExtrasPresentation.Count);
         game.Lobby.Network.Shutdown();
         game.Frames(2);
         Assert.Equal(0, ChaosExtrasPresentation.Count);
