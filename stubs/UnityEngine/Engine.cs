@@ -176,7 +176,7 @@ namespace UnityEngine
 
         // Instantiate as Unity's serialisation does it: new components (constructors run), serialised
         // fields copied, references into the copied hierarchy pointed at the copies, assets shared.
-        internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool worldPositionStays)
+        internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
             if (original is ScriptableObject asset)
             {
@@ -207,7 +207,7 @@ namespace UnityEngine
             }
             rootCopy.name = source.name + "(Clone)";
             rootCopy.SetActiveSilently(false);
-            if (parent != null) rootCopy.transform.SetParent(parent, worldPositionStays && !position.HasValue);
+            if (parent != null) rootCopy.transform.SetParent(parent, false);
             if (position.HasValue) rootCopy.transform.position = position.Value;
             if (rotation.HasValue) rootCopy.transform.rotation = rotation.Value;
             if (!position.HasValue && parent == null) rootCopy.transform.localPosition = source.transform.position;

@@ -43,21 +43,15 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.MoveToScene(Scene.DontDestroy);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent, null, null, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, position, rotation, true);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, position, rotation, true);
+        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, position, rotation);
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
-            if (typeof(Component).IsAssignableFrom(typeof(T)))
-                return Engine.Live.Where(g => g.Queryable && (includeInactive || g.activeInHierarchy))
-                    .SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
-            if (typeof(T) == typeof(GameObject))
-                return Engine.Live.Where(g => g.Queryable && (includeInactive || g.activeInHierarchy)).Cast<T>().ToArray();
-            return Array.Empty<T>();
+            return Engine.Live.Where(g => g.Queryable && (includeInactive || g.activeInHierarchy))
+                .SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
         }
     }
 
