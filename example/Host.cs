@@ -52,12 +52,8 @@ namespace VideoChaos.Example
         }
 
         /// <summary>Makes <paramref name="assembly"/> the one that resolves as <paramref name="name"/>.</summary>
-        public static Assembly Have(string name, Assembly assembly)
-        {
-            if (Mods.Count == 0) AssemblyLoadContext.Default.Resolving -= Resolve;
-            if (Mods.Count == 0) AssemblyLoadContext.Default.Resolving += Resolve;
-            return Mods[name] = assembly;
-        }
+        public static Assembly Have(string name, Assembly assembly) => Mods[name] = assembly;
+        static Host() => AssemblyLoadContext.Default.Resolving += Resolve;
         static Assembly Resolve(AssemblyLoadContext context, AssemblyName name) => Mods.TryGetValue(name.Name, out var mod) ? mod : null;
 
         /// <summary>Unity's frame loop: frames until Application.Quit or <paramref name="seconds"/> of game time.</summary>

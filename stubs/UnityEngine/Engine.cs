@@ -143,7 +143,6 @@ namespace UnityEngine
                 if (active && b.enabled) Invoke(c, "OnDisable");
                 Invoke(c, "OnDestroy");
             }
-            c.OnRemoved();
             c.destroyed = true;
         }
 
@@ -210,10 +209,8 @@ namespace UnityEngine
             if (parent != null) rootCopy.transform.SetParent(parent, false);
             if (position.HasValue) rootCopy.transform.position = position.Value;
             if (rotation.HasValue) rootCopy.transform.rotation = rotation.Value;
-            if (!position.HasValue && parent == null) rootCopy.transform.localPosition = source.transform.position;
-            if (!position.HasValue && parent == null) rootCopy.transform.localRotation = source.transform.rotation;
+            if (!position.HasValue && parent == null) rootCopy.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
             rootCopy.SetActive(source.activeSelf);
-            foreach (var c in map.Values.OfType<Component>()) c.OnCloned();
             return original is GameObject ? (Object)rootCopy : map[original];
         }
 

@@ -118,7 +118,6 @@ namespace UnityEngine
             Attach(component);
             foreach (var required in type.GetCustomAttributes<RequireComponent>(true))
                 if (GetComponent(required.type) == null) AddComponent(required.type);
-            component.OnAdded();
             if (activeInHierarchy) Engine.Wake(component);
             return component;
         }
@@ -164,9 +163,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
-        internal virtual void OnAdded() { }
-        internal virtual void OnRemoved() { }
-        internal virtual void OnCloned() { }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);

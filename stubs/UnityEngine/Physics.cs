@@ -105,14 +105,14 @@ namespace UnityEngine
     public static class Physics
     {
         internal static bool queriesHitTriggers = true;
+        // Scenes created with LocalPhysicsMode.Physics3D; every other scene queries the default one (0).
         internal static readonly HashSet<int> scenes = new HashSet<int>();
-        static readonly Dictionary<int, int> physicsOfScene = new Dictionary<int, int>();
         public static PhysicsScene defaultPhysicsScene => new PhysicsScene(0);
-        internal static void Restart() { scenes.Clear(); physicsOfScene.Clear(); }
-        internal static void Own(Scene scene) { scenes.Add(scene.handle); physicsOfScene[scene.handle] = scene.handle; }
-        internal static void Drop(Scene scene) { scenes.Remove(scene.handle); physicsOfScene.Remove(scene.handle); }
-        internal static int SceneOf(GameObject g) => physicsOfScene.TryGetValue(g.scene.handle, out var own) ? own : 0;
-        internal static PhysicsScene Of(Scene scene) => new PhysicsScene(physicsOfScene.TryGetValue(scene.handle, out var own) ? own : 0);
+        internal static void Restart() => scenes.Clear();
+        internal static void Own(Scene scene) => scenes.Add(scene.handle);
+        internal static void Drop(Scene scene) => scenes.Remove(scene.handle);
+        internal static int SceneOf(GameObject g) => scenes.Contains(g.scene.handle) ? g.scene.handle : 0;
+        internal static PhysicsScene Of(Scene scene) => new PhysicsScene(scenes.Contains(scene.handle) ? scene.handle : 0);
         public static void SyncTransforms() { }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5,
