@@ -12,7 +12,7 @@ internal static class BotAimBridge
         MethodInfo input = Type.GetType("LethalAI.BotItemInteraction, LethalAI", false)?.GetMethod("Input", BindingFlags.Static | BindingFlags.NonPublic);
         if (input == null) return;
         ParameterInfo[] parameters = input.GetParameters();
-        if (!Array.Exists(parameters, delegate (ParameterInfo p) { return p.Name == "targetOffset" && p.ParameterType == typeof(Vector3).MakeByRefType(); }) ||
+        if (!Array.Exists(parameters, delegate (ParameterInfo p) { return p.Name == "targetOffset" && p.ParameterType == typeof(Vector3); }) ||
             !Array.Exists(parameters, delegate (ParameterInfo p) { return p.Name == "movingTarget" && p.ParameterType == typeof(Transform); }))
         {
             return; // unknown assembly version: silent no-op, bots keep the standard height

@@ -9,11 +9,10 @@ namespace LethalAI
         /// <summary>Where a bot aims at <paramref name="target"/>: a quarter metre above it unless Input is told otherwise.</summary>
         public static Vector3 AimPoint(Transform target)
         {
-            var offset = Vector3.up * 0.25f;
-            return Input(target, ref offset);
+            return Input(target, Vector3.up * 0.25f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static Vector3 Input(Transform movingTarget, ref Vector3 targetOffset) => movingTarget.position + targetOffset;
+        static Vector3 Input(Transform movingTarget, Vector3 targetOffset) => movingTarget.position + targetOffset;
     }
 }

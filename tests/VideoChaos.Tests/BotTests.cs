@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.Loader;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -14,18 +16,23 @@ public class BotTests
 {
     const string Patched = "VideoChaos: Bot-Zielhoehe fuer die neuen Gegner angepasst.";
 
+    /// <summary>A LethalAI of another version, loaded in its own context as the host loads mods: its Input takes the offset by reference.</summary>
     static Assembly LegacyLethalAi()
     {
-        var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("LethalAI"), AssemblyBuilderAccess.Run);
+        var assembly = new PersistedAssemblyBuilder(new AssemblyName("LethalAI"), typeof(object).Assembly);
         var type = assembly.DefineDynamicModule("LethalAI").DefineType("LethalAI.BotItemInteraction", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
-        var input = type.DefineMethod("Input", MethodAttributes.Private | MethodAttributes.Static, typeof(Vector3), new[] { typeof(Transform), typeof(Vector3) });
-        input.DefineParameter(1, ParameterAttributes.None, "target");
-        input.DefineParameter(2, ParameterAttributes.None, "offset");
+        var input = type.DefineMethod("Input", MethodAttributes.Private | MethodAttributes.Static, typeof(Vector3), new[] { typeof(Transform), typeof(Vector3).MakeByRefType() });
+        input.DefineParameter(1, ParameterAttributes.None, "movingTarget");
+        input.DefineParameter(2, ParameterAttributes.None, "targetOffset");
         var il = input.GetILGenerator();
         il.Emit(OpCodes.Ldarg_1);
+        il.Emit(OpCodes.Ldobj, typeof(Vector3));
         il.Emit(OpCodes.Ret);
         type.CreateType();
-        return assembly;
+        var image = new MemoryStream();
+        assembly.Save(image);
+        image.Position = 0;
+        return new AssemblyLoadContext("LethalAI.Legacy").LoadFromStream(image);
     }
 
     [Fact]
@@ -51,6 +58,7 @@ public class BotTests
         legacy.Load();
         Assert.DoesNotContain(Patched, legacy.Lines);
         Assert.Empty(legacy.Errors);
+        Assert.Contains(legacy.Lines, l => l.StartsWith("VideoChaos 0.8.0: 15 Gegenstaende"));
     }
 
     static PlayerControllerB Intern(Game game)
