@@ -1019,7 +1019,7 @@ public sealed class ChaosNet : MonoBehaviour
         p.Code = (byte)area.Kind;
         p.Position = area.Position;
         p.Target = area.Inside ? 1UL : 0UL;
-        p.Amount = Mathf.Clamp(Mathf.CeilToInt((area.Until - Time.time) * 1000), 0, 8000);
+        p.Amount = Mathf.Clamp(Mathf.CeilToInt((area.Until - Time.time) * 1000), 0, Mathf.RoundToInt(ExtraPolicy.Lifetime(area.Kind) * 1000));
         return p;
     }
 

@@ -200,6 +200,15 @@ public class ItemTests
         Assert.Equal(0, CloudAmount());
         game.Seconds(5);
         Assert.Equal(0, ChaosExtrasPresentation.Count);
+
+        // Later in a round the cloud's five seconds, read back from the clock, round up past 5000 ms.
+        game = new Game().Host();
+        while (Time.time < 121.33f) game.Frames(1);
+        grenade = game.Hold(ChaosKind.Pupsgranate);
+        Game.Use(grenade);
+        game.Seconds(3.8f);
+        Assert.False(grenade);
+        Assert.Equal(1, ChaosExtrasPresentation.Count);
     }
 
     [Fact]

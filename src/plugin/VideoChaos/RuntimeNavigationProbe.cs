@@ -43,7 +43,7 @@ public sealed class RuntimeNavigationProbe : MonoBehaviour
             int n = 0;
             foreach (var pair in Plugin.CreaturePrefabs)
             {
-                var cx = (n++ - 1.5f) * .55f; var obj = UnityEngine.Object.Instantiate(pair.Value, offset + new Vector3(cx, .02f, -4f), Quaternion.identity); created.Add(obj);
+                var cx = (n++ - (Plugin.CreaturePrefabs.Count - 1) / 2f) * .55f; var obj = UnityEngine.Object.Instantiate(pair.Value, offset + new Vector3(cx, .02f, -4f), Quaternion.identity); created.Add(obj);
                 var ai = obj.GetComponent<ChaosCreature>(); ai.enabled = false; ai.Start(); Check(!ai.IsSpawned, ai.Kind + " course actor never starts a network object");
                 runners.Add(new Runner { Actor = ai, Goal = offset + new Vector3(cx, .02f, 4f) });
             }
