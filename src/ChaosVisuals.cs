@@ -386,7 +386,7 @@ internal static class ChaosVisuals
                 Ball("hangingSleeve", arm, new Vector3(side * .03f, -.19f, 0f), new Vector3(.055f, .21f, .055f), rag);
                 Ball("longForearm", arm, new Vector3(side * .03f, -.44f, .015f), new Vector3(.033f, .14f, .035f), skin);
                 Ball("bonyHand", arm, new Vector3(side * .03f, -.59f, .025f), new Vector3(.038f, .055f, .025f), skin);
-                for (int fg = 0; fg < 4; fg++) Cone("longFinger", arm, new Vector3(side * .03f + (fg - 1.5f) * .017f, -.675f, .030f),
+                for (int finger = 0; finger < 4; finger++) Cone("longFinger", arm, new Vector3(side * .03f + (finger - 1.5f) * .017f, -.675f, .030f),
                     new Vector3(.007f, .05f, .007f), skin).transform.localRotation = Quaternion.Euler(180, 0, 0);
                 Transform leg = Joint(side == -1 ? "leftLeg" : "rightLeg", t, new Vector3(side * .105f, .15f, 0f));
                 Ball("oldShoe", leg, new Vector3(0f, -.10f, .040f), new Vector3(.065f, .040f, .120f), dark);
@@ -507,12 +507,12 @@ internal static class ChaosVisuals
         }
         if (kind == ChaosKind.Konfettikanone)
         {
-            Material planet = Mat("PartyViolet", new Color(.25f, .055f, .32f), .35f);
+            Material violet = Mat("PartyViolet", new Color(.25f, .055f, .32f), .35f);
             Material gold = Mat("PartyGold", new Color(.90f, .58f, .06f), .20f);
-            MeshObject("partyBarrel", p, tube ??= TubeMesh(), planet, new Vector3(0, .09f, .10f), new Vector3(.09f, .09f, .24f));
+            MeshObject("partyBarrel", p, tube ??= TubeMesh(), violet, new Vector3(0, .09f, .10f), new Vector3(.09f, .09f, .24f));
             MeshObject("muzzleRim", p, tube, gold, new Vector3(0, .09f, .34f), new Vector3(.105f, .105f, .025f));
             Box("chamber", p, new Vector3(0, .09f, -.10f), new Vector3(.095f, .09f, .08f), iron);
-            Box("triggerGrip", p, new Vector3(0, -.08f, -.07f), new Vector3(.04f, .12f, .04f), planet)
+            Box("triggerGrip", p, new Vector3(0, -.08f, -.07f), new Vector3(.04f, .12f, .04f), violet)
                 .transform.localRotation = Quaternion.Euler(-12, 0, 0);
             for (int i = 0; i < 4; i++) Box("goldStripe", p, new Vector3(0, .181f, -.07f + i * .1f),
                 new Vector3(.017f, .003f, .025f), gold).transform.localRotation = Quaternion.Euler(0, 25, 0);
@@ -540,14 +540,14 @@ internal static class ChaosVisuals
         var points = new List<Vector3>();
         var tris = new List<int>();
         var uv = new List<Vector2>();
-        Vector3 P(float row, float col)
+        Vector3 SpherePoint(float row, float col)
         {
             float lat = (row + .05f) / 8.1f * Mathf.PI, lon = col / 12f * Mathf.PI * 2f;
             return new Vector3(Mathf.Cos(lon) * Mathf.Sin(lat), Mathf.Cos(lat), Mathf.Sin(lon) * Mathf.Sin(lat));
         }
         for (int row = 0; row < 8; row++) for (int col = 0; col < 12; col++)
         {
-            var q = new[] { P(row, col), P(row + 1, col), P(row + 1, col + 1), P(row, col + 1) };
+            var q = new[] { SpherePoint(row, col), SpherePoint(row + 1, col), SpherePoint(row + 1, col + 1), SpherePoint(row, col + 1) };
             Vector3 center = (q[0] + q[1] + q[2] + q[3]) * .25f;
             int start = points.Count;
             for (int i = 0; i < 4; i++) { points.Add(Vector3.Lerp(center, q[i], .9f));

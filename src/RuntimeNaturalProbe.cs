@@ -123,16 +123,16 @@ public sealed class RuntimeNaturalProbe : MonoBehaviour
             }
 
             System.Random random = new(731);
-            int inside = 0, outdoor = 0, day_count = 0;
+            int inside = 0, outdoor = 0, dayCount = 0;
             for (int i = 0; i < 400; i++)
             {
                 int selected = round.GetRandomWeightedIndex([0, 12, 12, 10], random);
                 if (selected == 1) inside++;
                 else if (selected == 2) outdoor++;
-                else if (selected == 3) day_count++;
+                else if (selected == 3) dayCount++;
                 else throw new InvalidOperationException("native chooser selected disabled entry");
             }
-            Check(inside > 0 && outdoor > 0 && day_count > 0,
+            Check(inside > 0 && outdoor > 0 && dayCount > 0,
                 "actual native weighted RNG can choose all enabled enemies and skips zero weight");
             Check(!(NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening),
                 "no network session opened for native spawn fixtures");
