@@ -23,10 +23,10 @@ internal static class BotAimBridge
 
     private static void Aim(Transform movingTarget, ref Vector3 targetOffset)
     {
-        ChaosCreature created = movingTarget != null ? movingTarget.GetComponent<ChaosCreature>() : null;
-        if (created != null && created.IsSpawned && created.eye != null)
+        ChaosCreature creature = movingTarget != null ? movingTarget.GetComponent<ChaosCreature>() : null;
+        if (creature != null && creature.IsSpawned && creature.eye != null)
         {
-            targetOffset = created.eye.position - created.transform.position;
+            targetOffset = creature.eye.position - creature.transform.position;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Unity.Netcode;
 
 namespace VideoChaos;
 
@@ -19,8 +18,7 @@ internal sealed class ActionGate
             return false;
         }
 
-        int previous;
-        if (sequences.TryGetValue(sender, out previous) && serial <= previous)
+        if (sequences.TryGetValue(sender, out int previous) && serial <= previous)
         {
             return false;
         }
@@ -51,16 +49,15 @@ internal static class ChaosCollision
             return Vector3.zero;
         }
 
-        Vector3 first, normal;
-        first = Cast(scene, root, radius, height, movement, buffer, mask, ignore, out normal);
-        Vector3 remainder = movement - first, direction;
+        Vector3 first = Cast(scene, root, radius, height, movement, buffer, mask, ignore, out Vector3 normal);
+        Vector3 remainder = movement - first;
         if (remainder.sqrMagnitude < 0.0000001f || normal.sqrMagnitude < 0.5f)
         {
             return first;
         }
 
-        direction = Vector3.ProjectOnPlane(movement - first, normal);
-        Vector3 second = Cast(scene, root + first, radius, height, direction, buffer, mask, ignore, out remainder);
+        Vector3 direction = Vector3.ProjectOnPlane(remainder, normal);
+        Vector3 second = Cast(scene, root + first, radius, height, direction, buffer, mask, ignore, out _);
         return Vector3.ClampMagnitude(first + second, distance);
     }
 

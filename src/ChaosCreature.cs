@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
-using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -327,7 +326,7 @@ public sealed class ChaosCreature : EnemyAI
         if (players == null) return false;
         foreach (var player in players)
         {
-            if (player == null || player.isPlayerControlled is false ||
+            if (player == null || !player.isPlayerControlled ||
                 player.isPlayerDead || player.isInsideFactory == isOutside ||
                 player.gameplayCamera == null) continue;
             var camera = player.gameplayCamera.transform;
@@ -850,7 +849,7 @@ public sealed class ChaosCreature : EnemyAI
     {
         Initialize();
         if (IsServer) return;
-        var phase = (CreaturePhase)(byte)Mathf.Clamp(p.Code, 0, 7);
+        var phase = (CreaturePhase)Mathf.Clamp(p.Code, 0, (int)CreaturePhase.Dead);
         if (phase != remotePhase)
         {
             remotePhase = phase;

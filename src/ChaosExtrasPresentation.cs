@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -41,7 +40,7 @@ public sealed class ChaosExtrasPresentation : MonoBehaviour {
                 ? Vector3.up * 0.35f : Vector3.zero);
             return;
         }
-        if (views.Count >= 8) return;
+        if (views.Count >= ExtraPolicy.AreaLimit) return;
         view = new View { Kind = kind, Position = point, Inside = inside,
             Until = Time.time + milliseconds / 1000f };
         if (kind == ChaosKind.Pupsgranate) {

@@ -1,5 +1,4 @@
 using System;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -136,8 +135,8 @@ public sealed class ChaosItem : GrabbableObject {
         // Follow the target object between signal packets.
         NetworkManager manager = NetworkManager.Singleton;
         if (CompassHasSignal && compassTarget != 0 && manager != null &&
-            manager.SpawnManager.SpawnedObjects.TryGetValue(compassTarget, out var survivor))
-            compassPoint = survivor.transform.position;
+            manager.SpawnManager.SpawnedObjects.TryGetValue(compassTarget, out var target))
+            compassPoint = target.transform.position;
         Vector3 local = transform.InverseTransformDirection(compassPoint - transform.position);
         // Without a signal the needle drifts slowly.
         float angle = CompassHasSignal

@@ -25,7 +25,7 @@ public sealed class ChaosNet : MonoBehaviour
     private CustomMessagingManager messaging;
     private StartOfRound round;
     private readonly RaycastHit[] enemyHits = new RaycastHit[24];
-    private readonly Collider[] hammerHits = new Collider[32];
+    private readonly Collider[] enemyColliders = new Collider[32];
     private int epoch = 1;
     private int serial;
     private int requestSerial;
@@ -177,9 +177,9 @@ public sealed class ChaosNet : MonoBehaviour
             return;
         }
         if (manager == null || manager.SpawnManager == null ||
-            !manager.SpawnManager.SpawnedObjects.TryGetValue(p.Target, out var no))
+            !manager.SpawnManager.SpawnedObjects.TryGetValue(p.Target, out var networkObject))
             return;
-        var item = no.GetComponent<GrabbableObject>();
+        var item = networkObject.GetComponent<GrabbableObject>();
         if (item == null) return;
         creatures.TryGetValue(p.Source, out var creature);
         if (p.Amount == 1)
@@ -264,7 +264,7 @@ public sealed class ChaosNet : MonoBehaviour
 
     private void Handle(ulong sender, ChaosPacket p)
     {
-        if ((byte)p.Kind >= 128)
+        if (p.Kind >= ChaosMessage.Reset)
         {
             if (sender != NetworkManager.ServerClientId) return;
             if (p.Kind == ChaosMessage.Reset)
@@ -379,9 +379,9 @@ public sealed class ChaosNet : MonoBehaviour
                 }
                 else if (p.Code != (byte)ChaosKind.Blitzknipse)
                     ChaosPresentation.Impact(p.Source, p.Position);
-                if (p.Target != 0 && manager != null && manager.SpawnManager.SpawnedObjects.TryGetValue(p.Target, out var no))
+                if (p.Target != 0 && manager != null && manager.SpawnManager.SpawnedObjects.TryGetValue(p.Target, out var networkObject))
                 {
-                    var enemy = no.GetComponent<EnemyAI>();
+                    var enemy = networkObject.GetComponent<EnemyAI>();
                     var spec = ChaosCatalog.Get((ChaosKind)p.Code);
                     if (enemy != null && !enemy.isEnemyDead && spec != null)
                     {
@@ -568,12 +568,12 @@ public sealed class ChaosNet : MonoBehaviour
         if (ExtraPolicy.Placed(state.Item.Kind))
         {
             if (!round.shipHasLanded || round.inShipPhase) { Tip(state, 4); return; }
-            if (areas.Count >= 8) { Tip(state, 5); return; }
+            if (areas.Count >= ExtraPolicy.AreaLimit) { Tip(state, 5); return; }
             state.AwaitingDrop = true;
             state.DropRequested = Time.time;
-            var fact = Packet(ChaosMessage.Drop, state.Item.NetworkObjectId);
-            fact.Slot = state.Slot;
-            Send(player.actualClientId, fact);
+            var drop = Packet(ChaosMessage.Drop, state.Item.NetworkObjectId);
+            drop.Slot = state.Slot;
+            Send(player.actualClientId, drop);
             return;
         }
         if (Summons.Creature(state.Item.Kind, out _))
@@ -645,10 +645,10 @@ public sealed class ChaosNet : MonoBehaviour
     {
         var spec = ChaosCatalog.Get(ChaosKind.Blitzknipse);
         var done = new HashSet<ulong>();
-        int count = Physics.OverlapSphereNonAlloc(eye.position, spec.Reach, hammerHits, 1 << 19, QueryTriggerInteraction.Collide);
+        int count = Physics.OverlapSphereNonAlloc(eye.position, spec.Reach, enemyColliders, 1 << 19, QueryTriggerInteraction.Collide);
         for (int i = 0; i < count; i++)
         {
-            var enemy = hammerHits[i].GetComponentInParent<EnemyAI>();
+            var enemy = enemyColliders[i].GetComponentInParent<EnemyAI>();
             if (enemy == null || !enemy.IsSpawned || enemy.isEnemyDead || Crew(enemy) || done.Contains(enemy.NetworkObjectId) ||
                 enemy.enemyType == null || !enemy.enemyType.canBeStunned) continue;
             var point = enemy.eye != null ? enemy.eye.position : enemy.transform.position + Vector3.up * 0.6f;
@@ -674,10 +674,10 @@ public sealed class ChaosNet : MonoBehaviour
     {
         var spec = ChaosCatalog.Get(state.Item.Kind);
         var done = new HashSet<ulong>();
-        int count = Physics.OverlapSphereNonAlloc(eye.position + eye.forward * 1.1f, 1.8f, hammerHits, 1 << 19, QueryTriggerInteraction.Collide);
+        int count = Physics.OverlapSphereNonAlloc(eye.position + eye.forward * 1.1f, 1.8f, enemyColliders, 1 << 19, QueryTriggerInteraction.Collide);
         for (int i = 0; i < count; i++)
         {
-            var enemy = hammerHits[i].GetComponentInParent<EnemyAI>();
+            var enemy = enemyColliders[i].GetComponentInParent<EnemyAI>();
             if (enemy == null || !enemy.IsSpawned || enemy.isEnemyDead || Crew(enemy) || done.Contains(enemy.NetworkObjectId)) continue;
             var point = enemy.eye != null ? enemy.eye.position : enemy.transform.position + Vector3.up * 0.6f;
             if (!CombatSight.Visible(Physics.defaultPhysicsScene, eye.position, eye.forward,
@@ -793,7 +793,7 @@ public sealed class ChaosNet : MonoBehaviour
         // A zero-damage hit (Blitzknipse) sends no RPC at all.
         if (spec.Damage > 0)
             enemy.HitEnemyClientRpc(spec.Damage, -1, true, ++serial);
-        var p = Packet(ChaosMessage.Impact | (ChaosMessage)128, projectile != 0 ? projectile : enemy.NetworkObjectId);
+        var p = Packet(ChaosMessage.Impact, projectile != 0 ? projectile : enemy.NetworkObjectId);
         p.Target = enemy.NetworkObjectId;
         p.Position = point;
         p.Code = (byte)spec.Kind;
@@ -941,7 +941,7 @@ public sealed class ChaosNet : MonoBehaviour
         if (!Physics.Raycast(item.transform.position + Vector3.up * 0.4f, Vector3.down, out var ground,
             2.5f, WorldMask, QueryTriggerInteraction.Ignore) || ground.normal.y < 0.65f)
         { Tip(state, 1); return; }
-        if (areas.Count >= 8) { Tip(state, 5); return; }
+        if (areas.Count >= ExtraPolicy.AreaLimit) { Tip(state, 5); return; }
         if (item.Kind == ChaosKind.Pupsgranate)
         {
             state.ArmedUntil = Time.time + 3;
@@ -1004,13 +1004,13 @@ public sealed class ChaosNet : MonoBehaviour
     private PartyArea StartArea(ChaosKind kind, Vector3 position, bool inside, ChaosItem item)
     {
         float duration = ExtraPolicy.Lifetime(kind);
-        if (!Server || duration <= 0 || areas.Count >= 8) return null;
-        var a = new PartyArea { Id = (1UL << 62) | ++areaSerial, Kind = kind,
+        if (!Server || duration <= 0 || areas.Count >= ExtraPolicy.AreaLimit) return null;
+        var area = new PartyArea { Id = (1UL << 62) | ++areaSerial, Kind = kind,
             Position = position, Inside = inside, Item = item,
             Until = Time.time + duration, Pulse = Time.time };
-        areas.Add(a.Id, a);
-        Broadcast(AreaPacket(a));
-        return a;
+        areas.Add(area.Id, area);
+        Broadcast(AreaPacket(area));
+        return area;
     }
 
     private ChaosPacket AreaPacket(PartyArea area)
@@ -1059,9 +1059,9 @@ public sealed class ChaosNet : MonoBehaviour
             RoundManager.Instance?.PlayAudibleNoise(p.Position, p.Code == (byte)ChaosKind.DiscoKugel ? 25 : 20, 0.8f, 0, p.Target == 1, 7700 + p.Code);
             if (p.Code == (byte)ChaosKind.Pupsgranate) ChaosPresentation.Sound(8, p.Position);
         }
-        else if (p.Amount == 5 && p.Code == (byte)ChaosKind.Pupsgranate && items.TryGetValue(p.Source, out var lit) && lit != null)
+        else if (p.Amount == 5 && p.Code == (byte)ChaosKind.Pupsgranate && items.TryGetValue(p.Source, out var grenade) && grenade != null)
         {
-            lit.FuseUntil = Time.time + Mathf.Clamp(p.Vector.x, 0, 3);
+            grenade.FuseUntil = Time.time + Mathf.Clamp(p.Vector.x, 0, 3);
             if (p.Vector.x > 0) ChaosPresentation.Sound(10, p.Position);
         }
         else if (p.Amount == 6 && p.Code == (byte)ChaosKind.Konfettikanone)
@@ -1076,10 +1076,10 @@ public sealed class ChaosNet : MonoBehaviour
     {
         var spec = ChaosCatalog.Get(ChaosKind.Konfettikanone);
         var done = new HashSet<ulong>();
-        int count = Physics.OverlapSphereNonAlloc(eye.position, spec.Reach, hammerHits, 1 << 19, QueryTriggerInteraction.Collide);
+        int count = Physics.OverlapSphereNonAlloc(eye.position, spec.Reach, enemyColliders, 1 << 19, QueryTriggerInteraction.Collide);
         for (int i = 0; i < count; i++)
         {
-            var enemy = hammerHits[i].GetComponentInParent<EnemyAI>();
+            var enemy = enemyColliders[i].GetComponentInParent<EnemyAI>();
             if (enemy == null || !enemy.IsSpawned || enemy.isEnemyDead || Crew(enemy) || done.Contains(enemy.NetworkObjectId)) continue;
             var point = enemy.eye != null ? enemy.eye.position : enemy.transform.position + Vector3.up * 0.6f;
             if (!CombatSight.Visible(Physics.defaultPhysicsScene, eye.position, eye.forward,

@@ -26,7 +26,7 @@ namespace VideoChaos
         internal static ChaosPacket Read(FastBufferReader reader)
         {
             reader.ReadValueSafe(out byte version); reader.ReadValueSafe(out byte raw);
-            if (version != 1 || (raw != 1 && raw != 2 && (raw < 128 || raw > 138))) throw new ArgumentException("Unknown VideoChaos protocol");
+            if (version != 1 || (raw != (byte)ChaosMessage.Use && raw != (byte)ChaosMessage.Sync && (raw < (byte)ChaosMessage.Reset || raw > (byte)ChaosMessage.Area))) throw new ArgumentException("Unknown VideoChaos protocol");
             var p = new ChaosPacket { Kind = (ChaosMessage)raw };
             reader.ReadValueSafe(out p.Source); reader.ReadValueSafe(out p.Target); reader.ReadValueSafe(out p.Epoch); reader.ReadValueSafe(out p.Sequence);
             reader.ReadValueSafe(out p.Slot); reader.ReadValueSafe(out p.Code); reader.ReadValueSafe(out p.Amount);

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using GameNetcodeStuff;
 using UnityEngine;
 
 namespace VideoChaos
@@ -63,13 +61,13 @@ namespace VideoChaos
             sounds.RemoveAll(g => g == null);
             if (sounds.Count >= 16) { UnityEngine.Object.Destroy(sounds[0]); sounds.RemoveAt(0); }
             sounds.Add(owner);
-            var a = owner.AddComponent<AudioSource>(); a.spatialBlend=1;
-            a.minDistance = 1;
-            a.maxDistance = 28;
-            a.volume = .65f; a.playOnAwake=false;
+            var audio = owner.AddComponent<AudioSource>(); audio.spatialBlend=1;
+            audio.minDistance = 1;
+            audio.maxDistance = 28;
+            audio.volume = .65f; audio.playOnAwake=false;
             var local = GameNetworkManager.Instance?.localPlayerController;
-            if (local != null && local.movementAudio != null) a.outputAudioMixerGroup = local.movementAudio.outputAudioMixerGroup;
-            a.PlayOneShot(clip);
+            if (local != null && local.movementAudio != null) audio.outputAudioMixerGroup = local.movementAudio.outputAudioMixerGroup;
+            audio.PlayOneShot(clip);
             UnityEngine.Object.Destroy(owner, clip.length+.2f);
         }
         internal static void Projectile(ulong id, Vector3 position, Vector3 velocity)

@@ -7,7 +7,7 @@ internal static class CombatSight {
   if(!Finite(origin)||!Finite(forward)||!Finite(point)||float.IsNaN(reach)||float.IsInfinity(reach)||reach<=0f||float.IsNaN(minimumDot)||minimumDot<-1f||minimumDot>1f) return false;
   Vector3 delta=point-origin; float distance=delta.magnitude;
   if(float.IsNaN(distance)||float.IsInfinity(distance)||distance<0.001f||distance>reach||forward.sqrMagnitude<0.001f||Vector3.Dot(forward.normalized,delta/distance)<minimumDot) return false;
-  RaycastHit obstacle; return !scene.Raycast(origin,delta/distance,out obstacle,distance,mask,QueryTriggerInteraction.Ignore);
+  return !scene.Raycast(origin,delta/distance,out _,distance,mask,QueryTriggerInteraction.Ignore);
  }
  static bool Finite(Vector3 v) => !float.IsNaN(v.x)&&!float.IsNaN(v.y)&&!float.IsNaN(v.z)&&!float.IsInfinity(v.x)&&!float.IsInfinity(v.y)&&!float.IsInfinity(v.z);
 }
@@ -87,8 +87,8 @@ internal static class EnemyLoot { internal static bool Loose(GrabbableObject ite
    item.hasHitGround=grounded;item.reachedFloorTarget=reached;item.fallTime=fall;item.startFallingPosition=start;item.targetFloorPosition=floor;item.floorYRot=floorRotation;
    item.isInElevator=inElevator;item.isInShipRoom=inShip;item.isInFactory=inFactory;item.grabbable=grabbable;item.grabbableToEnemies=enemyGrabbable;item.propColliders=(Collider[])colliders.Clone();
    for(int i=0;i<colliders.Length;i++)if(colliders[i]!=null)colliders[i].enabled=enabled[i];
-   var chamber=HoarderBugAI.grabbableObjectsInMap;
-   if(chamber!=null){if(mapped&&!chamber.Contains(item.gameObject))chamber.Add(item.gameObject);else if(!mapped)chamber.Remove(item.gameObject);}
+   var map=HoarderBugAI.grabbableObjectsInMap;
+   if(map!=null){if(mapped&&!map.Contains(item.gameObject))map.Add(item.gameObject);else if(!mapped)map.Remove(item.gameObject);}
   }
  }
 }

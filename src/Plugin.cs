@@ -5,13 +5,11 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using Object = UnityEngine.Object;
 
 namespace VideoChaos {
     [BepInPlugin("zenbetia.videochaos", "VideoChaos", "0.8.0")]
@@ -23,7 +21,7 @@ namespace VideoChaos {
 
         internal static readonly Dictionary<ChaosKind, GameObject> ItemPrefabs = new Dictionary<ChaosKind, GameObject>();
         internal static readonly Dictionary<CreatureKind, GameObject> CreaturePrefabs = new Dictionary<CreatureKind, GameObject>();
-        Harmony bridge;
+        Harmony harmony;
         GameObject runtime;
 
         void Awake() {
@@ -76,12 +74,12 @@ namespace VideoChaos {
                 Config.Bind("Diagnostics", "QuitAfterValidation", false,
                     "Nur isoliertes Testprofil: nach allen bestandenen Pruefungen an der Startauswahl regulaer beenden; nie in einer aktiven Sitzung.").Value)
                 runtime.AddComponent<RuntimeValidationExit>();
-            bridge = new Harmony("zenbetia.videochaos.bot-aim");
-            BotAimBridge.Install(bridge);
+            harmony = new Harmony("zenbetia.videochaos.bot-aim");
+            BotAimBridge.Install(harmony);
             Log.LogInfo($"VideoChaos 0.8.0: {ItemPrefabs.Count} Gegenstaende, {CreaturePrefabs.Count} gerufene Gegnertypen + {NaturalSpawns.Types.Count} natuerliche Spawn-Prefabs registriert; Laufzeit aktiv={net.isActiveAndEnabled}.");
         }
 
-        public void OnApplicationQuit() => bridge?.UnpatchSelf();
+        public void OnApplicationQuit() => harmony?.UnpatchSelf();
 
         static void BuildItem(ChaosSpec spec) {
             var prefab = NetworkPrefabs.CreateNetworkPrefab("ZenbeTia.VideoChaos.Item." + spec.Kind + ".v1");

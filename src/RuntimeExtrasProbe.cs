@@ -1,17 +1,12 @@
-using BepInEx;
 using LethalLib.Modules;
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Rendering.HighDefinition;
 using Object = UnityEngine.Object;
-using Random = System.Random;
 
 namespace VideoChaos;
 

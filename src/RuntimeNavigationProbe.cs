@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using GameNetcodeStuff;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -116,10 +115,10 @@ public sealed class RuntimeNovelProbe : MonoBehaviour
             }
             foreach (ChaosKind itemKind in new[] { ChaosKind.Quietschei, ChaosKind.Aktenkoffer, ChaosKind.MiniFernseher })
             {
-                var cloned = Plugin.ItemPrefabs[itemKind]; var collider = cloned.GetComponent<BoxCollider>(); var item = cloned.GetComponent<ChaosItem>();
-                var meshes = cloned.GetComponentsInChildren<MeshRenderer>(true); var bounds = meshes[0].bounds; foreach (var r in meshes) bounds.Encapsulate(r.bounds);
+                var prefab = Plugin.ItemPrefabs[itemKind]; var collider = prefab.GetComponent<BoxCollider>(); var item = prefab.GetComponent<ChaosItem>();
+                var meshes = prefab.GetComponentsInChildren<MeshRenderer>(true); var bounds = meshes[0].bounds; foreach (var r in meshes) bounds.Encapsulate(r.bounds);
                 var expected = new Bounds(collider.center, collider.size + Vector3.one * .01f);
-                Check(expected.Contains(cloned.transform.InverseTransformPoint(bounds.min)) && expected.Contains(cloned.transform.InverseTransformPoint(bounds.max)) && Math.Abs(bounds.min.y + item.itemProperties.verticalOffset) < .01f, itemKind + " actual pickup/floor envelope");
+                Check(expected.Contains(prefab.transform.InverseTransformPoint(bounds.min)) && expected.Contains(prefab.transform.InverseTransformPoint(bounds.max)) && Math.Abs(bounds.min.y + item.itemProperties.verticalOffset) < .01f, itemKind + " actual pickup/floor envelope");
                 Check(Summons.Creature(itemKind, out var related) && Plugin.CreaturePrefabs.ContainsKey(related) && !item.AiSafeToTest, itemKind + " maps to registered native enemy and avoids blind bot experiments");
             }
             var creatureForBeam = UnityEngine.Object.Instantiate(Plugin.CreaturePrefabs[CreatureKind.Flimmerkasten], holder.transform).GetComponent<ChaosCreature>(); creatureForBeam.enabled = false; creatureForBeam.Start(); creatureForBeam.isOutside = true;

@@ -139,7 +139,7 @@ public sealed class RuntimeRenderPreview : MonoBehaviour
         volumeObject.transform.SetParent(studio.transform, false);
         BoxCollider box = volumeObject.AddComponent<BoxCollider>();
         box.isTrigger = true; box.size = Vector3.one * 20f;
-        global::UnityEngine.Rendering.Volume volume = volumeObject.AddComponent<global::UnityEngine.Rendering.Volume>();
+        Volume volume = volumeObject.AddComponent<Volume>();
         volume.isGlobal = false; volume.priority = 1000f;
         profile = ScriptableObject.CreateInstance<VolumeProfile>();
         volume.sharedProfile = profile;
